@@ -4,7 +4,7 @@ const { spawn } = require('node:child_process');
 const fs = require('node:fs');
 const os = require('node:os');
 const path = require('node:path');
-const { start, background, call } = require('./launcher');
+const { start, backgroundArgs, background, call } = require('./launcher');
 
 test('background mode reports ready and serves the game', async () => {
   const { child, status, port } = await background();
@@ -24,8 +24,7 @@ test('background mode reports ready and serves the game', async () => {
 
 test('background mode refuses unsafe starts and ends at its time limit', async () => {
   const root = fs.mkdtempSync(path.join(os.tmpdir(), 'audit-'));
-  const args = (status, data, owner) => ['--automated', '--serve-only', '--audit-root', root, '--data-dir', data,
-    '--status-file', status, '--parent-pid', String(owner), '--max-seconds', '1'];
+  const args = (status, data, owner) => backgroundArgs(root, data, status, owner, 1);
 
   const sleeper = spawn('sleep', ['30']);
   const notNode = start(args(path.join(root, 'a.json'), path.join(root, 'data'), sleeper.pid));

@@ -23,14 +23,18 @@ async function waitFor(check, seconds = 30) {
   throw new Error('timed out waiting');
 }
 
+function backgroundArgs(root, data, statusFile, owner, maxSeconds) {
+  return ['--automated', '--serve-only', '--audit-root', root, '--data-dir', data,
+    '--status-file', statusFile, '--parent-pid', String(owner), '--max-seconds', String(maxSeconds)];
+}
+
 // The background mode in a new audit root, owned by this test process; resolves once it is ready.
-async function background(maxSeconds = 60) {
+async function background() {
   const root = fs.mkdtempSync(path.join(os.tmpdir(), 'audit-'));
   const statusFile = path.join(root, 'status.json');
-  const child = start(['--automated', '--serve-only', '--audit-root', root, '--data-dir', path.join(root, 'data'),
-    '--status-file', statusFile, '--parent-pid', String(process.pid), '--max-seconds', String(maxSeconds)]);
+  const child = start(backgroundArgs(root, path.join(root, 'data'), statusFile, process.pid, 60));
   const status = await waitFor(() => fs.existsSync(statusFile) && JSON.parse(fs.readFileSync(statusFile, 'utf8')));
-  return { child, root, status, port: status.port, saves: path.join(root, 'data', 'Saves') };
+  return { child, status, port: status.port, saves: path.join(root, 'data', 'Saves') };
 }
 
 function call(port, method, urlPath, body, headers = {}) {
@@ -45,4 +49,4 @@ function call(port, method, urlPath, body, headers = {}) {
   });
 }
 
-module.exports = { start, waitFor, background, call };
+module.exports = { start, waitFor, backgroundArgs, background, call };
