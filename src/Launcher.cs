@@ -162,7 +162,7 @@ internal static class Launcher
     /// <summary>
     /// Double quotes are removed from the value so it cannot end the surrounding quotes early.
     /// </summary>
-    static string Quote(string s) { return $"{char.ConvertFromUtf32(34)}{s.Replace(((char)34).ToString(), "")}{char.ConvertFromUtf32(34)}"; }
+    static string Quote(string s) { return "\"" + s.Replace("\"", "") + "\""; }
 
     static string FindBrowser()
     {
@@ -189,7 +189,7 @@ internal static class Launcher
     static string BrowserProfile(string dataRoot)
     {
         string candidate = Path.Combine(dataRoot, "Engine");
-        string legacy = Path.Combine(dataRoot, "Engine-" + "v0.001");
+        string legacy = Path.Combine(dataRoot, "Engine-v0.001");
         // The older "Engine-v0.001" profile is used only when it exists and "Engine" does not.
         return Directory.Exists(candidate) ? candidate : Directory.Exists(legacy) ? legacy : candidate;
     }
