@@ -100,8 +100,8 @@ internal static class Launcher
                 }
 
                 int port = 0;
-                // Same range as Release.PortStart to PortEnd; the first port that binds wins.
-                for (int candidate = 47731; candidate <= 47739; candidate++) {
+                // The first port that binds wins.
+                for (int candidate = Release.PortStart; candidate <= Release.PortEnd; candidate++) {
                     try {
                         server = new TcpListener(IPAddress.Loopback, candidate);
                         server.Start();
@@ -212,7 +212,7 @@ internal static class Launcher
         if (!InteractiveArguments(args)) return AutomatedMain(args);
         try {
             bool serveOnly = Array.IndexOf(args, "--serve-only") >= 0;
-            string dataRoot = Option(args, "--data-dir") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrimevalTrace");
+            string dataRoot = Option(args, "--data-dir") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Release.AppId);
             dataRoot = Path.GetFullPath(dataRoot);
             saveDir = Path.Combine(dataRoot, "Saves");
             Directory.CreateDirectory(saveDir);
