@@ -78,11 +78,11 @@ internal static class Launcher
                 throw new Exception("Audit root must exist and status paths must be unused.");
             statusFile = Path.GetFullPath(statusOption);
 
-            int parentProcess; string parentOption = Option(args, "--parent-pid");
-            if (!int.TryParse(parentOption, out parentProcess) || parentProcess <= 0 || parentProcess == Process.GetCurrentProcess().Id)
+            int parentProcess;
+            if (!int.TryParse(Option(args, "--parent-pid"), out parentProcess) || parentProcess <= 0 || parentProcess == Process.GetCurrentProcess().Id)
                 throw new Exception("Background startup requires an owning parent process.");
-            int maxSeconds; string secondsOption = Option(args, "--max-seconds");
-            if (!int.TryParse(secondsOption, out maxSeconds) || maxSeconds < 1 || maxSeconds > 7200)
+            int maxSeconds;
+            if (!int.TryParse(Option(args, "--max-seconds"), out maxSeconds) || maxSeconds < 1 || maxSeconds > 7200)
                 throw new Exception("Background lifetime must be between 1 and 7200 seconds.");
             using (Process parent = Process.GetProcessById(parentProcess)) {
                 DateTime parentStart = parent.StartTime.ToUniversalTime();
@@ -242,8 +242,7 @@ internal static class Launcher
             string argsLine = string.Join(" ", new[] {
                 "--app=http://127.0.0.1:"+port+"/", "--user-data-dir="+Quote(profile), "--start-fullscreen", "--no-first-run", "--hide-crash-restore-bubble", "--disable-session-crashed-bubble", "--no-default-browser-check", "--disable-default-apps", "--disable-extensions", "--disable-sync", "--disable-translate", "--disable-features=Translate,msEdgeSidebar,msUndersideButton,EdgeCollections,msShoppingExp,msEdgeShopping,PasswordManagerOnboarding", "--force_high_performance_gpu", "--ignore-gpu-blocklist", "--enable-gpu-rasterization", "--enable-zero-copy", "--disable-background-timer-throttling", "--disable-renderer-backgrounding", "--disable-backgrounding-occluded-windows", "--autoplay-policy=no-user-gesture-required", "--disable-pinch", "--overscroll-history-navigation=0", "--window-size=1600,900"
             });
-            ProcessStartInfo start = new ProcessStartInfo(chrome, argsLine) { UseShellExecute = false };
-            browser = Process.Start(start);
+            browser = Process.Start(new ProcessStartInfo(chrome, argsLine) { UseShellExecute = false });
             browser.WaitForExit();
             Thread.Sleep(3000);
             while (running && ProfileInUse(profile)) Thread.Sleep(1500);
