@@ -235,14 +235,14 @@ internal static class Launcher
                 while (running) { try { TcpClient client = server.AcceptTcpClient(); ThreadPool.QueueUserWorkItem(c => Handle((TcpClient)c), client); } catch (SocketException) { if (running) throw; } }
             }) { IsBackground = true }.Start();
             if (serveOnly) { while (running) Thread.Sleep(100); return 0; }
-            string chrome = FindBrowser();
-            if (chrome == null) throw new Exception("Primeval Trace needs Microsoft Edge or Google Chrome. Install or repair one of these browsers and try again.");
+            string browserPath = FindBrowser();
+            if (browserPath == null) throw new Exception("Primeval Trace needs Microsoft Edge or Google Chrome. Install or repair one of these browsers and try again.");
             string profile = BrowserProfile(dataRoot);
             Directory.CreateDirectory(profile);
             string argsLine = string.Join(" ", new[] {
                 "--app=http://127.0.0.1:"+port+"/", "--user-data-dir="+Quote(profile), "--start-fullscreen", "--no-first-run", "--hide-crash-restore-bubble", "--disable-session-crashed-bubble", "--no-default-browser-check", "--disable-default-apps", "--disable-extensions", "--disable-sync", "--disable-translate", "--disable-features=Translate,msEdgeSidebar,msUndersideButton,EdgeCollections,msShoppingExp,msEdgeShopping,PasswordManagerOnboarding", "--force_high_performance_gpu", "--ignore-gpu-blocklist", "--enable-gpu-rasterization", "--enable-zero-copy", "--disable-background-timer-throttling", "--disable-renderer-backgrounding", "--disable-backgrounding-occluded-windows", "--autoplay-policy=no-user-gesture-required", "--disable-pinch", "--overscroll-history-navigation=0", "--window-size=1600,900"
             });
-            browser = Process.Start(new ProcessStartInfo(chrome, argsLine) { UseShellExecute = false });
+            browser = Process.Start(new ProcessStartInfo(browserPath, argsLine) { UseShellExecute = false });
             browser.WaitForExit();
             Thread.Sleep(3000);
             while (running && ProfileInUse(profile)) Thread.Sleep(1500);
@@ -278,8 +278,8 @@ internal static class Launcher
     static void Reply(NetworkStream stream, int status, string type, byte[] body)
     {
         // Only 200, 204 and 404 get their standard reason phrase.
-        string title = status == 200 ? "OK" : status == 204 ? "No Content" : status == 404 ? "Not Found" : "Request Failed";
-        byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {title}\r\nContent-Type: {type}\r\nContent-Length: {body.Length}\r\nCache-Control: no-store\r\nConnection: close\r\nX-Content-Type-Options: nosniff\r\n\r\n");
+        string reason = status == 200 ? "OK" : status == 204 ? "No Content" : status == 404 ? "Not Found" : "Request Failed";
+        byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {reason}\r\nContent-Type: {type}\r\nContent-Length: {body.Length}\r\nCache-Control: no-store\r\nConnection: close\r\nX-Content-Type-Options: nosniff\r\n\r\n");
         stream.Write(head, 0, head.Length); stream.Write(body, 0, body.Length);
     }
 
